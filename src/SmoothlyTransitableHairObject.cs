@@ -267,9 +267,9 @@ namespace HairPhysics
                 QuaternionEx qq = p.q.inverse;
 
                 //calculate angluar vel before normalization of quaternions
-                //since rotation is very small, qp can become -qq
-                //so we do DotProduct here
-                float dot = QuaternionEx.DotProduct(qp, qq);
+                //since rotation is very small, qp can become -q
+                //so we do DotProduct with q here
+                float dot = QuaternionEx.DotProduct(qp, p.q);
                 // q and -q are the same rotation. Flipping qp when the dot is negative makes qd
                 // the short rotation rather than one near a full turn.
                 if (dot < 0) { qp = -1f * qp; }

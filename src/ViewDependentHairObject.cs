@@ -85,7 +85,7 @@ namespace HairPhysics
                 {
                     var dir = keyDirections[i];
                     float influence = influences[i];
-                    float result = Vector3.Dot(dir, currentDirection);
+                    float result = Mathf.Clamp(Vector3.Dot(dir, currentDirection), -1f, 1f);
                     float angle = Mathf.Acos(result);
 
                     float _weight = Mathf.Exp(-(angle * angle / (influence * influence)));
