@@ -35,7 +35,7 @@ namespace HairPhysics.Tests
             }
         }
 
-        internal static T Field<T>(Type type, object obj, string name)
+        private static T Field<T>(Type type, object obj, string name)
         {
             return (T)type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(obj);
         }
@@ -193,11 +193,9 @@ namespace HairPhysics.Tests
             float[] tips = new float[2];
             foreach (bool smooth in new[] { true, false })
             {
-                Scene scene = new Scene("SmoothlyTransitableHairObject");
+                Scene scene = Play("SmoothlyTransitableHairObject", 0);
                 SmoothlyTransitableHairObject hair = (SmoothlyTransitableHairObject)scene.hair;
                 hair.smooth = smooth;
-                scene.RecordPoses();
-                scene.Send("Start");
                 Run(scene, 50);
                 hair.weights[0] = 0;
                 hair.weights[1] = 1;
