@@ -111,18 +111,19 @@ namespace HairPhysics
             {
                 Collider other = c.otherCollider;
                 SphereCollider sc = c.thisCollider as SphereCollider;
+                float radius = sc != null ? sc.radius : this.rx;
 
                 // Push out of other colliders along the contact normal
                 Ray ray = new Ray(this.xp, -c.normal);
                 RaycastHit hit;
-                // Casts from the estimated position into the other collider up to the sphere
+                // Casts from the estimated position into the other collider up to the particle's
                 // radius. A hit at distance d moves the particle out by (radius − d) along the
-                // normal. This assumes thisCollider is a SphereCollider.
-                bool success = other.Raycast(ray, out hit, sc.radius);
+                // normal. Without a SphereCollider the fallback radius from InitializeRadii is used.
+                bool success = other.Raycast(ray, out hit, radius);
                 if (success)
                 {
                     float distance = hit.distance;
-                    this.xp += stiffness * (sc.radius - distance) * c.normal;
+                    this.xp += stiffness * (radius - distance) * c.normal;
                 }
             }
         }

@@ -98,6 +98,26 @@ namespace HairPhysics.Tests
             op.xp = 0.52f * normal;
             op.ProjectCollisionConstraints(0.02f);
             Assert.Equal(0.52f, op.xp.magnitude, 4);
+
+            // A particle without a sphere collider is pushed out by its fallback radius, 0.03.
+            GameObject boxed = new GameObject("Boxed");
+            OrientedParticle other = boxed.AddComponent<OrientedParticle>();
+            Collider box = boxed.AddComponent<NonSphereCollider>();
+            other.Initialize();
+            ContactPoint contact = new ContactPoint { normal = normal, thisCollider = box, otherCollider = scene.head.GetComponent<Collider>() };
+            other.OnCollisionEnter(new Collision { contacts = new[] { contact } });
+            other.xp = 0.52f * normal;
+            other.ProjectCollisionConstraints(0.02f);
+            Assert.Equal(0.53f, other.xp.magnitude, 4);
+        }
+
+        private class NonSphereCollider : Collider
+        {
+            public override bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+            {
+                hitInfo = new RaycastHit();
+                return false;
+            }
         }
 
         [Fact]
