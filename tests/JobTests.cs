@@ -18,7 +18,7 @@ namespace HairPhysics.Tests
     /// </summary>
     public class JobTests
     {
-        private static Scene Play(string hairClass, int frames)
+        internal static Scene Play(string hairClass, int frames)
         {
             Scene scene = new Scene(hairClass);
             scene.RecordPoses();

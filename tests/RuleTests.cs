@@ -100,9 +100,7 @@ namespace HairPhysics.Tests
         [InlineData("SmoothlyTransitableHairObject")]
         public void AngularVelocity_StaysSmallWhenParticlesTurnPastAQuarter(string hairClass)
         {
-            Scene scene = new Scene(hairClass);
-            scene.RecordPoses();
-            scene.Send("Start");
+            Scene scene = JobTests.Play(hairClass, 0);
             for (int frame = 1; frame <= 60; frame++)
             {
                 scene.head.rotation = Quaternion.AngleAxis(3 * frame, new Vector3(0, 1, 0));
