@@ -159,10 +159,10 @@ namespace HairPhysics
                     ///
                     //step 1: calculate a interpolated pose (and its FK param)
                     //Calculate parameters of Forward kinematics
-                    VectorVL interpolatedWeights = CalculateInterpolatedDescriptor();
+                    VectorVL interpolatedDescriptor = CalculateInterpolatedDescriptor();
                     // This runs on weightsForVelocity, because weights was pointed at that list
                     // just above. The assignment shares the list and does not copy it.
-                    Pose interpolatedPose = CalculatePoseFromDescriptor(interpolatedWeights);
+                    Pose interpolatedPose = CalculatePoseFromDescriptor(interpolatedDescriptor);
 
                     //Calculate the interpolated (blended) orientation
                     List<QuaternionEx> blendedOrientations = CalculateInterpolatedOrientations();
@@ -212,8 +212,8 @@ namespace HairPhysics
 
                 // Main solve with the real weights, restored above when smooth is on. Its xp and
                 // qp become the new state.
-                VectorVL interpolatedWeights = CalculateInterpolatedDescriptor();
-                Pose interpolatedPose = CalculatePoseFromDescriptor(interpolatedWeights);
+                VectorVL interpolatedDescriptor = CalculateInterpolatedDescriptor();
+                Pose interpolatedPose = CalculatePoseFromDescriptor(interpolatedDescriptor);
 
                 //Calculate the interpolated (blended) orientation
                 List<QuaternionEx> blendedOrientations = CalculateInterpolatedOrientations();

@@ -196,7 +196,7 @@ namespace HairPhysics
             
             // Rotating by the inverse root rotation gives the camera direction in the root's
             // frame, so turning root and camera together leaves it unchanged.
-            // GetCurrentViewRotation computes it the same way, so the two compare directly.
+            // GetCurrentViewDirection computes it the same way, so the two compare directly.
             QuaternionEx rootQ = QuaternionEx.Convert(rootTransform.rotation);
             var rootQi = rootQ.inverse;
             Vector3 fromRootToCameraInRootCoordinate = rootQi.RotateVector(fromRootToCamera);
@@ -279,10 +279,10 @@ namespace HairPhysics
                 return;
             }
 
-            var viewRot = GetCurrentViewRotation();
+            var viewDirection = GetCurrentViewDirection();
             // This assigns a new list with one entry per key direction. The band updates index it
             // by pose, so key directions and poses must match in count.
-            weights = manager.GetWeights(viewRot);
+            weights = manager.GetWeights(viewDirection);
 
             if (smooth)
             {
@@ -296,9 +296,9 @@ namespace HairPhysics
 
         /// <summary>
         /// Returns the unit vector from root to camera in the root's local frame, computed as in
-        /// AddPoseEditor. It is a direction, not a rotation.
+        /// AddPoseEditor.
         /// </summary>
-        private Vector3 GetCurrentViewRotation()
+        private Vector3 GetCurrentViewDirection()
         {
             var fromRootToCamera = (this.targetCamera.transform.position - rootTransform.position).normalized;
             QuaternionEx rootQ = QuaternionEx.Convert(rootTransform.rotation);
