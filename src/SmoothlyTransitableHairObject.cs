@@ -365,10 +365,8 @@ namespace HairPhysics
             //update weights for v
             var w = GetProjectedWeightsForVelocity();
             // GetNormalizedWeights changes the fresh list in place and returns that same list.
-            var nW = GetNormalizedWeights(w);
-            
             //assign new weights for velocity
-            weightsForVelocity = nW;
+            weightsForVelocity = GetNormalizedWeights(w);
         }
 
         /// <summary>
@@ -389,8 +387,7 @@ namespace HairPhysics
 
             VectorVL descriptor = descriptors[0];
             
-            MatrixVL decomposedResultForVelocity = staticMatrixForProjection;
-            VectorVL currentWeights = decomposedResultForVelocity * (indicator - descriptor);
+            VectorVL currentWeights = staticMatrixForProjection * (indicator - descriptor);
 
             // calculate temp weight (this is not normalized!)
             for (int i = 0; i < currentWeights.size; i++)
@@ -519,11 +516,7 @@ namespace HairPhysics
             }
 
             MatrixVL matT = mat.transpose;
-            MatrixVL tmp1 = (mat * matT);
-            MatrixVL tmp2 = tmp1.inverse;
-            MatrixVL tmp3 = tmp2 * mat;
-
-            this.staticMatrixForProjection = tmp3;
+            this.staticMatrixForProjection = (mat * matT).inverse * mat;
         }
 
         /// <summary>
