@@ -3,7 +3,7 @@ using UnityEngine;
 namespace HairPhysics
 {
     /// <summary>
-    /// Each step of the physics update is split into these phases, which an Engine presumably calls
+    /// Each step of the physics update is split into these phases, which the Engine calls
     /// in order for every object.
     /// </summary>
     public abstract class BaseObject : MonoBehaviour

@@ -22,7 +22,7 @@ namespace HairPhysics
         /// </summary>
         public List<Vector3> keyDirections;
         /// <summary>
-        /// Width in radians of each direction's Gaussian. Every caller shown passes 1.
+        /// Width in radians of each direction's Gaussian. Every caller passes 1.
         /// </summary>
         public List<float> influences;
 
