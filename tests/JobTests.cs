@@ -14,7 +14,7 @@ using Xunit;
 namespace HairPhysics.Tests
 {
     /// <summary>
-    /// One test a job of ../shared/JOBS.md, each on the example's scene.
+    /// One test for each job that the library offers, each on the example's scene.
     /// </summary>
     public class JobTests
     {
