@@ -74,7 +74,7 @@ namespace HairPhysics
         /// </summary>
         public float angle
         {
-            get { return 2.0f * (float)Math.Acos(Math.Max(-1.0f, Math.Min(1.0f, this.w))); }
+            get { return 2.0f * Mathf.Acos(Mathf.Clamp(this.w, -1.0f, 1.0f)); }
         }
 
         public Matrix3x3 rotationMatrix3x3
